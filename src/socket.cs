@@ -8,22 +8,22 @@ using System.Net;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
 using System.Threading;
+using System.Configuration;
 namespace Udiag
 {
     /// <summary>
-    /// Holds one TCP client to the terminal at the fixed address on port 5000, a background thread
+    /// Holds one TCP client to the terminal at the configured address on port 5000, a background thread
     /// that splits the incoming byte stream into line-delimited frames, and one sender method per
     /// JSON command.
     /// </summary>
     public class socket
     {
         const Int16 nPortListen = 5000;
-        const string WifiSrvADD = "192.168.51.50";
+        static string WifiSrvADD = ConfigurationManager.AppSettings["WifiSrvADD"];
         static byte[] ipAd = { 192, 168, 51, 50 };
         static IPAddress ip = new IPAddress(ipAd);
         TcpListener listener = new TcpListener(ip, nPortListen);
 
-        private bool socketConnected;
         private int lenOfRcv;
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Udiag
         }
         public bool IsConnected()
         {
-            return socketConnected;
+            return pingStatus;
         }
         /* gwet frame in buffer that previasly enqued */
         public int getBufNum()
@@ -423,7 +423,7 @@ namespace Udiag
                                         // A CR or LF ends a frame, and a line of 4 characters or
                                         // fewer is dropped. A CRLF pair therefore yields one
                                         // frame, because the LF arrives with j at 0.
-                                        if (j > 3)
+                                        if (j > 4)
                                         {
                                             temp[j] = (char)0;
                                             // The string is built from the whole 2000-char array,
