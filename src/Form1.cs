@@ -17,10 +17,11 @@ namespace Udiag
         {
             if (sock.connectionManager())
                 sock.thradStart();
-            while (sock.getBufNum() > 0)
+            string frame;
+            while ((frame = sock.getFrame()) != null)
             {
                 // Each frame is NUL-padded to 2000 characters.
-                listBox1.Items.Add(sock.getFrame().TrimEnd('\0'));
+                listBox1.Items.Add(frame.TrimEnd('\0'));
             }
             Text = sock.IsConnected() ? "Udiag - connected" : "Udiag - not connected";
         }

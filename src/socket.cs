@@ -31,7 +31,8 @@ namespace Udiag
         /// chunk, and lenOfRcv holds that chunk's byte count.
         /// </summary>
         byte[] rcvBuff = new byte[40000];
-        Queue rcvframe = new Queue(2000);
+        // The receive thread fills the queue and the UI thread empties it, so it is synchronized.
+        Queue rcvframe = Queue.Synchronized(new Queue(2000));
 
         private int socLevel;
         private byte[] res = new byte[4];
@@ -117,7 +118,7 @@ namespace Udiag
                     else
                         pingCntFail = 0;
                     // Still reported as up while fewer than 5 misses have been counted.
-                    return true;
+                    return pingStatus;
                 }
                 else
                 {
@@ -198,9 +199,12 @@ namespace Udiag
         public String getFrame()
         {
             // Returns null when no frame is queued.
-            if (rcvframe.Count > 0)
+            lock (rcvframe.SyncRoot)
             {
-                return (string)(rcvframe.Dequeue());
+                if (rcvframe.Count > 0)
+                {
+                    return (string)(rcvframe.Dequeue());
+                }
             }
             return null;
         }
@@ -239,7 +243,7 @@ namespace Udiag
             // console.
             try
             {
-                Nclient.Client.Send(buf, buf.Length, SocketFlags.Partial);
+                Nclient.Client.Send(buf, buf.Length, SocketFlags.None);
             }
             catch (Exception e)
             {
@@ -410,6 +414,10 @@ namespace Udiag
                             int i = 0;
                             byte s = 0;
                             lenOfRcv = Nclient.Client.Receive(rcvBuff);
+                            // Receive returns 0 once the terminal has closed the connection;
+                            // the thread then ends and the queued frames stay.
+                            if (lenOfRcv == 0)
+                                break;
 
                             if (lenOfRcv > 0)  // alarm that we've got some new data
                             {
@@ -445,7 +453,7 @@ namespace Udiag
                                             }
 
                                         }
-                                        else j = 0;
+                                        else { j = 0; startFrameFlag = false; }
                                     }
                                     else
                                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -70,6 +71,26 @@ namespace Udiag.Tests
                 Assert.Equal("{\"Command\":\"last\"}\n", Encoding.ASCII.GetString(buf));
                 Assert.Equal(0, sock.getbuffer(out buf));
                 Assert.Null(buf);
+
+                // Frames read while the receive thread queues more all arrive, in order. Each is 20
+                // bytes, so that the 40000-byte chunks end between frames.
+                StringBuilder many = new StringBuilder();
+                for (int n = 1000000; n < 1020000; n++)
+                    many.Append("{\"Command\":" + n + "}\n");
+                new Thread(() => terminal.Send(many.ToString())).Start();
+                for (int n = 1000000; n < 1020000; n++)
+                {
+                    string frame = null;
+                    Assert.True(Terminal.Until(() => (frame = sock.getFrame()) != null, () => { }));
+                    Assert.Equal("{\"Command\":" + n + "}", frame.TrimEnd('\0'));
+                }
+
+                // Once the terminal closes the connection, the receive thread ends and does not spin.
+                terminal.Shutdown();
+                Thread.Sleep(200);
+                TimeSpan used = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - used < TimeSpan.FromMilliseconds(500));
             }
         }
 

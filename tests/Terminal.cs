@@ -41,6 +41,12 @@ namespace Udiag.Tests
             stream.Write(data, 0, data.Length);
         }
 
+        /// <summary>Closes the connection gracefully, as a terminal that ends the session does.</summary>
+        public void Shutdown()
+        {
+            client.Client.Shutdown(SocketShutdown.Send);
+        }
+
         public string Read(int count)
         {
             byte[] data = new byte[count];
