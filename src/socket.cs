@@ -176,11 +176,6 @@ namespace Udiag
             trd = new Thread(new ThreadStart(binding));
             trd.IsBackground = true;
             trd.Start();
-            try
-            {
-                bool bound = Nclient.Client.IsBound;
-            }
-            catch { }
         }
 
         private void tim_Tick(object sender, EventArgs e)
@@ -248,7 +243,7 @@ namespace Udiag
             catch (Exception e)
             {
                 Console.WriteLine("sendPacket , " + e.Message);
-                return false; ;
+                return false;
             }
             return true;
         }
@@ -293,13 +288,13 @@ namespace Udiag
         public void sendESCScriptFrame()
         {
             string ms = "{\"Command\":{\"cstype\":\"SCRIPT\",\"ctype\":\"SCRIPT\",\"dname\":\"ESC\",\"dvalue\":\"\"}}";
-            byte[] data = Encoding.ASCII.GetBytes(ms); ;
+            byte[] data = Encoding.ASCII.GetBytes(ms);
             sendPacket(data);
         }
         public void sendActFrame(int sel, string name)
         {
             string ms = "{\"Command\":{\"cstype\":\"MESSAGESHOW\",\"ctype\":\"SCRIPT\",\"dname\":\"" + name + "\",\"dvalue\":\"" + sel.ToString() + "\"}}";
-            byte[] data = Encoding.ASCII.GetBytes(ms); ;
+            byte[] data = Encoding.ASCII.GetBytes(ms);
             sendPacket(data);
 
 
@@ -361,7 +356,7 @@ namespace Udiag
         }
         public void sendSetSta(string ssid, string pass)
         {
-            string ms = "{\"Command\":{\"cstype\":\"CMD\",\"ctype\":\"SETSTAWIFI\",\"dname\":\"" + jsonEscape(ssid) + "\",\"dvalue\":\"" + jsonEscape(pass) + "\"}}"; ;
+            string ms = "{\"Command\":{\"cstype\":\"CMD\",\"ctype\":\"SETSTAWIFI\",\"dname\":\"" + jsonEscape(ssid) + "\",\"dvalue\":\"" + jsonEscape(pass) + "\"}}";
             // Encoding.ASCII turns every non-ASCII character into '?', so such characters in the
             // SSID or password do not reach the device as typed.
             byte[] data = Encoding.ASCII.GetBytes(ms);
@@ -433,7 +428,7 @@ namespace Udiag
                                         // frame, because the LF arrives with j at 0.
                                         if (j > 4)
                                         {
-                                            temp[j] = (char)0;
+                                            temp[j] = '\0';
                                             // The string is built from the whole 2000-char array,
                                             // so each queued frame is the text followed by NUL
                                             // padding up to 2000 characters. Readers of getFrame
@@ -447,9 +442,9 @@ namespace Udiag
                                             rcvframe.Enqueue(myStr);
                                             // Clearing the array keeps the next frame's padding
                                             // all NUL.
-                                            for (int k = 0; k < 2000; k++)
+                                            for (int k = 0; k < temp.Length; k++)
                                             {
-                                                temp[k] = (char)0;
+                                                temp[k] = '\0';
                                             }
 
                                         }
