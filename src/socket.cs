@@ -40,12 +40,12 @@ namespace Udiag
 
         private int pinginTime;
         private int pingCntFail;
-        private int pingcntCureect;
+        private int pingCntSuccess;
         System.Windows.Forms.Timer tim = new System.Windows.Forms.Timer();
         Ping myPing = new Ping();
 
         ListBox list;
-        bool pingStatus; char[] temp = new char[2000];
+        bool pingStatus; char[] frameBuff = new char[2000];
         Thread trd;
         public void setList(ListBox l)
         {
@@ -93,11 +93,11 @@ namespace Udiag
                     if (reply.Status != IPStatus.Success)
                     {
                         pingCntFail++;
-                        pingcntCureect = 0;
+                        pingCntSuccess = 0;
                         if (pingCntFail > 4)
                         {
                             pingStatus = false;
-                            pingcntCureect = 0;
+                            pingCntSuccess = 0;
                             if (Nclient != null)
                             {
                                 try
@@ -127,10 +127,10 @@ namespace Udiag
                     // successful probe retries it.
                     if (reply.Status == IPStatus.Success)
                     {
-                        pingcntCureect++;
+                        pingCntSuccess++;
                         pingCntFail = 0;
                         pinginTime = 0;
-                        if (pingcntCureect > 4)
+                        if (pingCntSuccess > 4)
                         {
                             try
                             {
@@ -386,7 +386,7 @@ namespace Udiag
             sendPacket(data);
         }
 
-        int j = 0;
+        int frameLen = 0;
         bool startFrameFlag = false;
 
         /* this method use for connection status and connect to tcp server wifi opration */
@@ -407,7 +407,7 @@ namespace Udiag
                         if (Nclient.Client != null)
                         {
                             int i = 0;
-                            byte s = 0;
+                            byte checksum = 0;
                             lenOfRcv = Nclient.Client.Receive(rcvBuff);
                             // Receive returns 0 once the terminal has closed the connection;
                             // the thread then ends and the queued frames stay.
@@ -425,34 +425,34 @@ namespace Udiag
                                     {
                                         // A CR or LF ends a frame, and a line of 4 characters or
                                         // fewer is dropped. A CRLF pair therefore yields one
-                                        // frame, because the LF arrives with j at 0.
-                                        if (j > 4)
+                                        // frame, because the LF arrives with frameLen at 0.
+                                        if (frameLen > 4)
                                         {
-                                            temp[j] = '\0';
+                                            frameBuff[frameLen] = '\0';
                                             // The string is built from the whole 2000-char array,
                                             // so each queued frame is the text followed by NUL
                                             // padding up to 2000 characters. Readers of getFrame
                                             // have to trim it.
-                                            string myStr = new string(temp);
+                                            string frame = new string(frameBuff);
 
                                             startFrameFlag = false;
-                                            j = 0;
+                                            frameLen = 0;
 
 
-                                            rcvframe.Enqueue(myStr);
+                                            rcvframe.Enqueue(frame);
                                             // Clearing the array keeps the next frame's padding
                                             // all NUL.
-                                            for (int k = 0; k < temp.Length; k++)
+                                            for (int k = 0; k < frameBuff.Length; k++)
                                             {
-                                                temp[k] = '\0';
+                                                frameBuff[k] = '\0';
                                             }
 
                                         }
-                                        else { j = 0; startFrameFlag = false; }
+                                        else { frameLen = 0; startFrameFlag = false; }
                                     }
                                     else
                                     {
-                                        if (j == 0)
+                                        if (frameLen == 0)
                                         {
                                             // The look-ahead only sees the current chunk. A '{' in
                                             // the last two bytes of a chunk reads 0 here and does
@@ -469,16 +469,16 @@ namespace Udiag
                                         {
                                             // One slot is kept for the NUL terminator, so the
                                             // longest frame kept is 1999 characters.
-                                            if (j >= temp.Length - 1)
+                                            if (frameLen >= frameBuff.Length - 1)
                                             {
                                                 // frame does not fit the buffer; drop it
                                                 startFrameFlag = false;
-                                                j = 0;
-                                                Array.Clear(temp, 0, temp.Length);
+                                                frameLen = 0;
+                                                Array.Clear(frameBuff, 0, frameBuff.Length);
                                                 continue;
                                             }
-                                            temp[j++] = (char)rcvBuff[i];
-                                            s = (byte)(s + rcvBuff[i]);
+                                            frameBuff[frameLen++] = (char)rcvBuff[i];
+                                            checksum = (byte)(checksum + rcvBuff[i]);
                                         }
                                     }
 
@@ -489,9 +489,9 @@ namespace Udiag
                     }
                     catch
                     {
-                        // Any receive error drops every queued frame and ends the thread. j, temp
-                        // and startFrameFlag are fields, so a partial frame carries over into the
-                        // next thread that thradStart starts.
+                        // Any receive error drops every queued frame and ends the thread. frameLen,
+                        // frameBuff and startFrameFlag are fields, so a partial frame carries over
+                        // into the next thread that thradStart starts.
                         rcvframe.Clear();
                         break;
 
