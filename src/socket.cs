@@ -185,7 +185,7 @@ namespace Udiag
         {
             return pingStatus;
         }
-        /* gwet frame in buffer that previasly enqued */
+        /* number of frames queued and not yet read */
         public int getBufNum()
         {
             return rcvframe.Count;
@@ -203,7 +203,7 @@ namespace Udiag
             }
             return null;
         }
-        /* get frame from recive bufer*/
+        /* get the latest chunk from the receive buffer */
         public int getbuffer(out byte[] buf)
         {
             // Returns 0 and a null buffer when nothing was received. The count is cleared
@@ -389,7 +389,7 @@ namespace Udiag
         int frameLen = 0;
         bool startFrameFlag = false;
 
-        /* this method use for connection status and connect to tcp server wifi opration */
+        /* the receive thread: cuts the terminal's byte stream into frames and queues them */
         public void binding()
         {
 
